@@ -364,7 +364,7 @@ namespace UnityEngine.InputSystem
     {
         private readonly Dictionary<Key, KeyControl> keys = new Dictionary<Key, KeyControl>();
 
-        public static Keyboard current { get; set; } = new Keyboard();
+        public static Keyboard current { get; } = new Keyboard();
 
         public KeyControl this[Key key]
         {
