@@ -188,7 +188,7 @@ internal static class ReceiptArt
         image.Box(x + 4 * scale, y + 16 * scale, 13 * scale, 2 * scale, cut);
     }
 
-    private static string Count(int value)
+    internal static string Count(int value)
     {
         return value.ToString(CultureInfo.InvariantCulture);
     }

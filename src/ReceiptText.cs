@@ -22,11 +22,12 @@ internal static class ReceiptText
         text.AppendLine("SITE: " + shift.Site);
         text.AppendLine("VALUE BANKED: " + Money(shift.Banked));
         text.AppendLine("VALUE LOST: " + Money(shift.Lost));
-        text.AppendLine("SHATTERED: " + Count(shift.Shattered));
-        text.AppendLine("DOWN / REVIVED: " + Count(shift.Downs) + " / " + Count(shift.Revivals));
+        text.AppendLine("SHATTERED: " + ReceiptArt.Count(shift.Shattered));
+        text.AppendLine("DOWN / REVIVED: " + ReceiptArt.Count(shift.Downs) + " / " +
+            ReceiptArt.Count(shift.Revivals));
         text.AppendLine("BIGGEST LOSS: " + (shift.BiggestLoss == null
             ? "NO VALUE LOST" : shift.BiggestLoss.Label + " " + Delta(shift.BiggestLoss)));
-        text.AppendLine("INCIDENTS: " + Count(shift.IncidentCount) + " RECORDED");
+        text.AppendLine("INCIDENTS: " + ReceiptArt.Count(shift.IncidentCount) + " RECORDED");
         foreach (var entry in shift.Incidents)
         {
             text.AppendLine((Clock((int)entry.Stamp) + " " + Verb(entry.Kind) + " " + entry.Label + " " +
@@ -36,7 +37,7 @@ internal static class ReceiptText
         var hidden = shift.IncidentCount - shift.Incidents.Count;
         if (hidden > 0)
         {
-            text.AppendLine("+" + Count(hidden) + " EARLIER INCIDENTS NOT KEPT");
+            text.AppendLine("+" + ReceiptArt.Count(hidden) + " EARLIER INCIDENTS NOT KEPT");
         }
 
         return text.ToString();
@@ -128,10 +129,5 @@ internal static class ReceiptText
             default:
                 return "DEPOSITED";
         }
-    }
-
-    private static string Count(int value)
-    {
-        return value.ToString(CultureInfo.InvariantCulture);
     }
 }
