@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 
 namespace ShiftSlip;
 
@@ -129,12 +128,14 @@ internal sealed class Shift
             return;
         }
 
-        if (!crew.Contains(id))
+        var number = crew.IndexOf(id) + 1;
+        if (number == 0)
         {
             crew.Add(id);
+            number = crew.Count;
         }
 
-        var label = "CREW " + (crew.IndexOf(id) + 1).ToString(CultureInfo.InvariantCulture);
+        var label = "CREW " + ReceiptArt.Count(number);
         if (downNow)
         {
             Downs++;
