@@ -135,20 +135,21 @@ namespace UnityEngine
             FrameCount++;
             GUI.Drawn.Clear();
             Behaviours.RemoveAll(behaviour => !behaviour);
-            foreach (var behaviour in Behaviours.ToArray())
-            {
-                if (behaviour && behaviour.enabled)
-                {
-                    Call(behaviour, "Update");
-                }
-            }
-
+            Send("Update");
             Event.current = new Event { type = EventType.Repaint };
+            Send("OnGUI");
+        }
+
+        /// <summary>
+        /// Calls a message on every live, enabled behaviour; one may be destroyed by another's call.
+        /// </summary>
+        private static void Send(string message)
+        {
             foreach (var behaviour in Behaviours.ToArray())
             {
                 if (behaviour && behaviour.enabled)
                 {
-                    Call(behaviour, "OnGUI");
+                    Call(behaviour, message);
                 }
             }
         }
