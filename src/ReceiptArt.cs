@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.IO.Compression;
 using System.Text;
 using UnityEngine;
 
@@ -223,8 +224,7 @@ internal static class ReceiptArt
             var high = 0U;
             // The deflate stream must be disposed before the checksum is written so it flushes its
             // last block. leaveOpen keeps data writable afterwards.
-            using (var zip = new System.IO.Compression.DeflateStream(
-                data, System.IO.Compression.CompressionLevel.Optimal, true))
+            using (var zip = new DeflateStream(data, CompressionLevel.Optimal, true))
             {
                 var rowBytes = width * 3;
                 for (var y = 0; y < height; y++)
