@@ -393,12 +393,11 @@ internal static class ReceiptArt
             // Decomposing first lets accents be dropped, so an accented letter prints as its base
             // letter. A character without a glyph becomes '?', and spaces stay blank.
             var upper = value.Normalize(NormalizationForm.FormD).ToUpperInvariant();
-            for (var i = 0; i < upper.Length; i++)
+            foreach (var character in upper)
             {
-                var character = upper[i];
                 if (CharUnicodeInfo.GetUnicodeCategory(character) != UnicodeCategory.NonSpacingMark)
                 {
-                    printable.Append(character == ' ' || ReceiptArt.Glyphs.ContainsKey(character) ? character : '?');
+                    printable.Append(character == ' ' || Glyphs.ContainsKey(character) ? character : '?');
                 }
             }
 
@@ -417,14 +416,11 @@ internal static class ReceiptArt
                 x -= (printable.Length * 6 - 1) * scale;
             }
 
-            upper = printable.ToString();
-            for (var i = 0; i < upper.Length; i++)
+            foreach (var character in printable.ToString())
             {
-                var character = upper[i];
-                byte[] rows;
-                if (ReceiptArt.Glyphs.TryGetValue(character, out rows))
+                if (Glyphs.TryGetValue(character, out var rows))
                 {
-                    for (var row = 0; row < 7; row++)
+                    for (var row = 0; row < rows.Length; row++)
                     {
                         for (var column = 0; column < 5; column++)
                         {
