@@ -86,7 +86,8 @@ public sealed class StandInGame : IDisposable
         var hasNumber = float.TryParse(split.Length > 0 ? split[0] : "", NumberStyles.Float,
             CultureInfo.InvariantCulture, out var number);
         var named = split.Length > 1 ? split[1].Trim() : "";
-        switch (words.Length == 0 ? "" : words[0].ToLowerInvariant())
+        var verb = words.Length == 0 ? "" : words[0].ToLowerInvariant();
+        switch (verb)
         {
             case "floor" when rest.Length > 0:
                 Floor(rest);
@@ -102,11 +103,11 @@ public sealed class StandInGame : IDisposable
                 return true;
             case "hit" when hasNumber && valuables.ContainsKey(named):
             case "bump" when hasNumber && valuables.ContainsKey(named):
-                Hit(named, number, words[0].ToLowerInvariant() == "hit");
+                Hit(named, number, verb == "hit");
                 return true;
             case "destroy" when valuables.ContainsKey(rest):
             case "destroy-other" when valuables.ContainsKey(rest):
-                Destroy(rest, words[0].ToLowerInvariant() == "destroy-other");
+                Destroy(rest, verb == "destroy-other");
                 return true;
             case "commit" when valuables.ContainsKey(rest):
                 valuables[rest].GetComponent<ValuableObject>().committedToExtraction = true;
@@ -123,13 +124,12 @@ public sealed class StandInGame : IDisposable
             case "complete" when rest.Length == 0:
             case "fail" when rest.Length == 0:
             case "leave" when rest.Length == 0:
-                LevelEnd(words[0].ToLowerInvariant() == "complete", words[0].ToLowerInvariant() == "fail");
+                LevelEnd(verb == "complete", verb == "fail");
                 return true;
             case "host":
             case "client":
                 PhotonNetwork.InRoom = true;
-                PhotonNetwork.MasterClient = words[0].ToLowerInvariant() == "host"
-                    ? PhotonNetwork.LocalPlayer : new Player("Host");
+                PhotonNetwork.MasterClient = verb == "host" ? PhotonNetwork.LocalPlayer : new Player("Host");
                 return true;
             case "wait" when hasNumber && split.Length == 1:
                 Engine.Advance(number);
