@@ -3,6 +3,7 @@
 // of finding the plug-in class and adding it to a game object.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -124,7 +125,7 @@ namespace BepInEx.Configuration
                 {
                     value = typeof(T).IsEnum
                         ? (T)Enum.Parse(typeof(T), text, true)
-                        : (T)Convert.ChangeType(text, typeof(T), System.Globalization.CultureInfo.InvariantCulture);
+                        : (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
                 }
                 catch (Exception error) when (error is ArgumentException || error is FormatException)
                 {
@@ -134,7 +135,7 @@ namespace BepInEx.Configuration
 
             var entry = new ConfigEntry<T> { Value = value };
             bound.Add((section, key, description, () => Convert.ToString(entry.Value,
-                System.Globalization.CultureInfo.InvariantCulture)));
+                CultureInfo.InvariantCulture)));
             Save();
             return entry;
         }
